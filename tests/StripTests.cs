@@ -145,9 +145,9 @@ public class StripTests : IDisposable {
       s.ContextMenuStrip.Show(s, Point.Empty); Application.DoEvents();
       ToolStripMenuItem fett = s.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Fett");
       Assert.False(fett.Checked);
-      Click(s, "Rot"); Click(s, "40 %"); Click(s, "Fett");
-      Assert.Equal("Rot", s.Ink); Assert.Equal(40, s.Transp); Assert.True(s.Bold);
-      Assert.Equal(new[] { "Rot", "40", null, "1" }, new[] { "ink", "transp", "nobg", "bold" }.Select(n => cfg.Get(n, null)));
+      Click(s, "Gelb"); Click(s, "40 %"); Click(s, "Fett");
+      Assert.Equal("Gelb", s.Ink); Assert.Equal(40, s.Transp); Assert.True(s.Bold);
+      Assert.Equal(new[] { "Gelb", "40", null, "1" }, new[] { "ink", "transp", "nobg", "bold" }.Select(n => cfg.Get(n, null)));
       string png = Path.GetTempFileName(); Environment.SetEnvironmentVariable("LUMEVIEW_FRAME", png); s.Render();
       Environment.SetEnvironmentVariable("LUMEVIEW_FRAME", null);
       using (Bitmap b = new Bitmap(new MemoryStream(File.ReadAllBytes(png)))) Assert.Equal(153, b.GetPixel(2, b.Height / 2).A);
