@@ -31,7 +31,7 @@ internal class Strip : Form {
   /// and the text layout.
   /// </summary>
   private float labW, valW1, valW2, lineH;
-  private int pad, gap; private readonly ToolTip tip = new ToolTip();
+  private int pad, gap; private readonly ToolTip tip = new ToolTip { ShowAlways = true };
   private readonly Timer front = new Timer();
   private float scale = 1f;   // DPI-Faktor (Felder sind in 96-DPI-Pixeln kalibriert)
   /// <summary>
