@@ -13,7 +13,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Globalization;
 using System.Linq;
-using Microsoft.Win32;
 using System.Windows.Forms;
 
 /// <summary>Schwebendes Auslastungs-Overlay (CPU, RAM, Netzwerk, DE-Zahlen)</summary>
@@ -165,7 +164,7 @@ internal class Strip : Form {
     int avail = bottom >= S(20f) ? bottom : (top >= S(20f) ? top : 0);
     FitTo(Pos == "in" ? avail : 0); // Leiste in den Streifen einpassen
     // Two columns, each a label plus a value, separated by gap and framed by pad on both sides.
-    int w = (int)Math.Ceiling(pad + labW + valW1 + gap + labW + valW2 + pad + 0.0);
+    int w = (int)Math.Ceiling(pad + labW + valW1 + gap + labW + valW2 + pad);
     int h = (int)Math.Ceiling(2f * lineH) + S(4f); // zwei Zeilen plus Rand
     if (Pos == "free") { // frei schwebend, von überall verschiebbar
       Rectangle vs = SystemInformation.VirtualScreen, wa2 = Screen.PrimaryScreen.WorkingArea;
