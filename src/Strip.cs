@@ -199,25 +199,25 @@ internal class Strip : Form {
     using (Graphics g = Graphics.FromImage(bmp)) {
       g.Clear(Color.Transparent); g.SmoothingMode = SmoothingMode.AntiAlias;
       Color ink = InkColor(Ink); bool black = Ink == "Schwarz";
-      Color halo = black ? Color.FromArgb(246, 248, 250) : Theme.Bg; // Hintergrund
-      using (SolidBrush sh = new SolidBrush(Color.FromArgb(pa, halo)))
+      Color bg = black ? Color.FromArgb(246, 248, 250) : Theme.Bg; // Hintergrund
+      using (SolidBrush sh = new SolidBrush(Color.FromArgb(pa, bg)))
       using (GraphicsPath sp = Theme.Rounded(new RectangleF(0f, 0f, gw, gh), S(7f))) g.FillPath(sh, sp);
       // ClearType is used only on an opaque background; otherwise the text is antialiased in
       // greyscale.
       g.TextRenderingHint = pa == 255 ? TextRenderingHint.ClearTypeGridFit : TextRenderingHint.AntiAliasGridFit; float y0 = (gh - 2f * lineH) / 2f;
-      // Halo schwarz, im Schwarz-Modus weiß
       bool shadow = pa < 160; // bei durchsichtigem Hintergrund Beschattung gegenhalten
       float x1 = pad, x2 = pad + labW + valW1 + gap;
-      Color h = black ? Color.FromArgb(230, 255, 255, 255) : Color.FromArgb(200, 0, 0, 0);
+      // Halo schwarz, im Schwarz-Modus weiß
+      Color halo = black ? Color.FromArgb(230, 255, 255, 255) : Color.FromArgb(200, 0, 0, 0);
       // Bezeichnungsfarben; im Schwarz-Modus dunklere Töne
       Color cCpu = black ? Color.FromArgb(150, 108, 0) : Theme.Cpu;
       Color cRam = black ? Color.FromArgb(36, 78, 140) : Theme.Ram;
       Color cDn = black ? Color.FromArgb(14, 120, 80) : Theme.Dn;
       Color cUp = black ? Color.FromArgb(170, 78, 18) : Theme.Up;
-      Row(g, shadow, h, ink, "CPU", cCpu, m.Cpu.ToString("N0", Theme.DE) + " %", x1, y0, valW1);
-      Row(g, shadow, h, ink, "RAM", cRam, m.Ram.ToString("N0", Theme.DE) + " %", x1, y0 + lineH, valW1);
-      Row(g, shadow, h, ink, "↓", cDn, m.Rate(m.Down), x2, y0, valW2);
-      Row(g, shadow, h, ink, "↑", cUp, m.Rate(m.Up), x2, y0 + lineH, valW2);
+      Row(g, shadow, halo, ink, "CPU", cCpu, m.Cpu.ToString("N0", Theme.DE) + " %", x1, y0, valW1);
+      Row(g, shadow, halo, ink, "RAM", cRam, m.Ram.ToString("N0", Theme.DE) + " %", x1, y0 + lineH, valW1);
+      Row(g, shadow, halo, ink, "↓", cDn, m.Rate(m.Down), x2, y0, valW2);
+      Row(g, shadow, halo, ink, "↑", cUp, m.Rate(m.Up), x2, y0 + lineH, valW2);
     }
     Push(bmp);
     }
