@@ -1,6 +1,6 @@
 /*
- * One test per job of the strip, through the program's own classes joined as Program joins them, then the rules
- * that the jobs rest on. Run inside Xvfb; each test starts from empty settings and puts the user's back after.
+ * One test per feature of the strip, through the program's own classes joined as Program joins them, then the
+ * rules that the features rest on. Run inside Xvfb; each test starts from empty settings and puts the user's back after.
  */
 using System;
 using System.Collections.Generic;
